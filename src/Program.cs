@@ -211,10 +211,10 @@ internal static class Program
     private static string ValidateTarget(string target)
     {
         var full = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar);
-        var root = Path.GetPathRoot(full)?.TrimEnd(Path.DirectorySeparatorChar);
+        var root = Path.GetPathRoot(full);
         // The target is rejected if it is a drive root, so the parent folder used for staging and
         // backups always exists.
-        if (!Path.IsPathFullyQualified(full) || string.IsNullOrWhiteSpace(root) || string.Equals(full, root, StringComparison.OrdinalIgnoreCase)
+        if (!Path.IsPathFullyQualified(full) || string.IsNullOrWhiteSpace(root) || string.Equals(full, root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)
             || !Directory.Exists(full) || (new DirectoryInfo(full).Attributes & FileAttributes.ReparsePoint) != 0
             || !File.Exists(Path.Combine(full, "PersonalVirtualTerminal.exe")))
             throw new InvalidOperationException("Invalid application target directory");
@@ -223,8 +223,8 @@ internal static class Program
     private static string ValidateStaging(string path, string target)
     {
         var full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
-        var root = Path.GetPathRoot(full)?.TrimEnd(Path.DirectorySeparatorChar);
-        if (!Path.IsPathFullyQualified(full) || string.IsNullOrWhiteSpace(root) || string.Equals(full, root, StringComparison.OrdinalIgnoreCase)
+        var root = Path.GetPathRoot(full);
+        if (!Path.IsPathFullyQualified(full) || string.IsNullOrWhiteSpace(root) || string.Equals(full, root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)
             || !Directory.Exists(full) || (new DirectoryInfo(full).Attributes & FileAttributes.ReparsePoint) != 0
             || IsWithin(full, target) || IsWithin(target, full) || !File.Exists(Path.Combine(full, "PersonalVirtualTerminal.exe")))
             throw new InvalidOperationException("Invalid update staging directory");
