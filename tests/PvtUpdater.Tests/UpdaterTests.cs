@@ -82,7 +82,7 @@ public sealed class UpdaterTests : IDisposable
 
         Assert.True(parent.HasExited);
         var log = File.ReadAllText(LogFile);
-        Assert.True(log.IndexOf($"Waiting for process {parent.Id}") is var wait && wait >= 0 && wait < log.IndexOf("Previous application moved"));
+        Assert.InRange(log.IndexOf($"Waiting for process {parent.Id}"), 0, log.IndexOf("Previous application moved"));
     }
 
     [Fact]
