@@ -189,9 +189,9 @@ internal static class Program
         using (parent)
         {
             log.WriteLine($"Waiting for process {parentPid}");
-            // The wait is 2 minutes, which is 120000 ms. If the application is still running after
-            // that, the update stops before anything is moved.
-            if (!parent.WaitForExit((int)TimeSpan.FromMinutes(2).TotalMilliseconds))
+            // If the application is still running after 2 minutes, the update stops before anything
+            // is moved.
+            if (!parent.WaitForExit(TimeSpan.FromMinutes(2)))
                 throw new TimeoutException("Application did not exit in time");
         }
     }
