@@ -183,7 +183,7 @@ internal static class Program
         // A pid of 0 means there is no process to wait for. A pid that is no longer running makes
         // GetProcessById throw, which also counts as already exited.
         if (parentPid <= 0) return;
-        Process? parent;
+        Process parent;
         try { parent = Process.GetProcessById(parentPid); }
         catch (ArgumentException) { return; }
         using (parent)
