@@ -40,8 +40,7 @@ internal static class Program
                 throw new ArgumentException("Required updater arguments are missing");
             // The log path is made absolute before Main creates its directory, so a relative path
             // resolves against the current directory.
-            var logPath = Path.GetFullPath(log);
-            return new Options(target, staging, parent, relaunch, logPath, skipRelaunch);
+            return new Options(target, staging, parent, relaunch, Path.GetFullPath(log), skipRelaunch);
         }
     }
 
